@@ -1,0 +1,28 @@
+namespace BrariVio.Core;
+
+public static class DeviceCapabilities
+{
+    public const int Version = 1;
+
+    /// <summary>
+    /// Platform names match exactly and case-sensitively. Any other string gets an empty list,
+    /// never null.
+    /// </summary>
+    public static string[] ForPlatform(string platform) => platform switch
+    {
+        "Android" => ["source", "receive", "lan", "usb", "hotspot", "reward"],
+        "iOS" => ["source", "lan"],
+        "Windows" or "Linux" or "macOS" => ["receive", "lan", "usb"],
+        _ => Array.Empty<string>()
+    };
+
+    public static string? StoreUrl(string platform) => platform switch
+    {
+        "Android" => null,
+        "iOS" => null,
+        "Windows" => null,
+        "Linux" => null,
+        "macOS" => null,
+        _ => null
+    };
+}
