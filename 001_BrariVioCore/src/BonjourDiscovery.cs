@@ -108,7 +108,7 @@ internal static class BonjourDiscovery
                     // Instance names found under the service type are queried with type 255 to get
                     // their SRV and TXT records.
                     foreach (var pointer in records.Where(r => r.Type == 12 && r.Name.Equals(BonjourPacket.ServiceType, StringComparison.OrdinalIgnoreCase)).ToArray())
-                        if (pointer.Target?.EndsWith($"._{BonjourPacket.ServiceType}", StringComparison.OrdinalIgnoreCase) == true)
+                        if (pointer.Target?.EndsWith($".{BonjourPacket.ServiceType}", StringComparison.OrdinalIgnoreCase) == true)
                             await Query(pointer.Target, 255);
                     foreach (var srv in records.Where(r => r.Type == 33).ToArray())
                         if (srv.Target?.EndsWith(".local", StringComparison.OrdinalIgnoreCase) == true)

@@ -123,7 +123,7 @@ public static class BonjourPacket
             // When several SRV or TXT records match, the last one added wins.
             var srv = records.LastOrDefault(r => r.Type == 33 && r.Ttl > 0 && r.Name.Equals(pointer.Target, StringComparison.OrdinalIgnoreCase));
             var txt = records.LastOrDefault(r => r.Type == 16 && r.Ttl > 0 && r.Name.Equals(pointer.Target, StringComparison.OrdinalIgnoreCase));
-            if (srv is null || txt is null || pointer.Target?.EndsWith($"._{ServiceType}", StringComparison.OrdinalIgnoreCase) != true || srv.Target?.EndsWith(".local", StringComparison.OrdinalIgnoreCase) != true) continue;
+            if (srv is null || txt is null || pointer.Target?.EndsWith($".{ServiceType}", StringComparison.OrdinalIgnoreCase) != true || srv.Target?.EndsWith(".local", StringComparison.OrdinalIgnoreCase) != true) continue;
             foreach (var a in records.Where(r => r.Type == 1 && r.Ttl > 0 && r.Data.Length == 4 && r.Name.Equals(srv.Target, StringComparison.OrdinalIgnoreCase)))
             {
                 var address = new IPAddress(a.Data);

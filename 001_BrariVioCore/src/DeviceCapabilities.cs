@@ -16,6 +16,18 @@ public static class DeviceCapabilities
         _ => Array.Empty<string>()
     };
 
+    /// <summary>
+    /// A peer that sends no capability list gets its platform's defaults. A list can only narrow
+    /// them: names the platform does not have are dropped.
+    /// </summary>
+    public static string[] Resolve(string platform, string? version, string? wire)
+    {
+        var known = ForPlatform(platform);
+        if (version is null || wire is null) return known;
+        return wire.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            .Where(known.Contains).Distinct().ToArray();
+    }
+
     public static string? StoreUrl(string platform) => platform switch
     {
         "Android" => null,

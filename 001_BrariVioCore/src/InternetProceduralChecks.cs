@@ -48,6 +48,8 @@ public sealed record InternetProbeResult(
 
 public sealed class InternetProbeException : IOException
 {
+    public InternetProbeException(InternetProbeResult result) : base(result.Summary) => Result = result;
+
     public InternetProbeResult Result { get; }
 }
 
