@@ -1,5 +1,4 @@
 using BrariVio.Core;
-using BrariVio.Linux.Core;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

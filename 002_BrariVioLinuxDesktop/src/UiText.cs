@@ -120,6 +120,9 @@ public static class UiText
     public static string Reject => Pick("Reddet", "Reject");
     public static string VerifyDevice => Pick("Cihazı doğrula", "Verify device");
     public static string CompareCodes => Pick("İki ekrandaki kodu karşılaştır.", "Compare the codes on both screens.");
+    public static string Confirm => Pick("Onayla", "Confirm");
+    public static string TrustDevice => Pick("{0} ile eşleşip bu cihaza güvenilsin mi?", "Pair with {0} and trust this device?");
+    public static string Code => Pick("Kod: {0}", "Code: {0}");
     public static string Canceled => Pick("İşlem iptal edildi.", "Operation canceled.");
     public static string NormalInternetActive => Pick("Normal internet açık", "Normal internet available");
     public static string InternetReady => Pick("İnternet hazır", "Internet ready");
