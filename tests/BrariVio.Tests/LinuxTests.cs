@@ -106,6 +106,23 @@ public sealed class LinuxTests
     }
 
     [Fact]
+    public async Task SessionBudgetIsShownAndItsEndRestoresTheNormalNetwork()
+    {
+        using var phone = new Phone("--budget", "7000");
+        var connection = new LinuxConnection(Log());
+        var seen = new List<ConnectionSnapshot>();
+        connection.Changed += snapshot => { lock (seen) seen.Add(snapshot); };
+        await connection.ConnectAsync(TunnelTests.Lan(phone), default);
+        await UntilAsync(() => connection.Snapshot.Message == "Normal internet doğrulandı", 40);
+        lock (seen)
+        {
+            Assert.Contains(seen, s => s.State == "Connected" && s.SupportsSessionBudget && !s.SessionUnlimited && s.SessionRemainingMs is > 0 and < 7000);
+            Assert.Contains(seen, s => s.SessionExpired && s.Message == "Süre tamamlandı. Gönderici telefonda devam et.");
+        }
+        await connection.StopAsync();
+    }
+
+    [Fact]
     public async Task ConnectIsRefusedWhileProtectionIsActiveAndStopRestoresIt()
     {
         using var phone = new Phone();
