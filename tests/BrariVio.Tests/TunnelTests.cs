@@ -43,13 +43,22 @@ public sealed class TunnelTests
     }
 
     [Fact]
-    public async Task WrongSocksPasswordIsRefused()
+    public async Task ProxyRefusesWrongPasswordsAndStreamsBeyondItsLimit()
     {
         using var phone = new Phone();
-        var (_, proxy, _, credentials, _) = await ProxyAsync(phone);
+        var (upstream, proxy, _, credentials, log) = await ProxyAsync(phone);
         await using var __ = proxy;
         var refused = await Assert.ThrowsAsync<IOException>(() => Socks.ConnectAsync(proxy.SocksPort, credentials.Username, "wrong", 1, "www.gstatic.com", 443));
         Assert.Equal("SOCKS reply 1 1", refused.Message);
+
+        var warnings = new List<string>();
+        log.EntryReceived += entry => warnings.Add(entry.Message);
+        await using var limited = new ProxyServer(upstream, new TrafficCounters(), log, 0, 1, false, credentials);
+        limited.Start();
+        await using var first = (await Socks.ConnectAsync(limited.SocksPort, credentials.Username, credentials.Password, 1, "www.gstatic.com", 443)).Stream;
+        var waited = await Assert.ThrowsAsync<IOException>(() => Socks.ConnectAsync(limited.SocksPort, credentials.Username, credentials.Password, 1, "cp.cloudflare.com", 443));
+        Assert.Equal("SOCKS reply 5 1", waited.Message);
+        Assert.Contains("Bağlantı yoğunluğu nedeniyle yeni akışın bekleme süresi doldu.", warnings);
     }
 
     [Fact]
