@@ -15,7 +15,6 @@ public sealed class NearbyTrustStore : IDisposable
 {
     private sealed record Sealed(string Id, string Certificate, List<PeerTrust> Peers);
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly object _gate = new();
     private readonly string _path;
     private readonly string _directory;
@@ -89,7 +88,7 @@ public sealed class NearbyTrustStore : IDisposable
 
     private void Persist()
     {
-        var plain = JsonSerializer.SerializeToUtf8Bytes(new Sealed(Id, Convert.ToBase64String(Certificate.Export(X509ContentType.Pkcs12)), _peers), Json);
+        var plain = JsonSerializer.SerializeToUtf8Bytes(new Sealed(Id, Convert.ToBase64String(Certificate.Export(X509ContentType.Pkcs12)), _peers), JsonSerializerOptions.Web);
         // Layout: 12-byte nonce, 16-byte tag, then the ciphertext.
         var output = new byte[28 + plain.Length];
         RandomNumberGenerator.Fill(output.AsSpan(0, 12));
@@ -113,7 +112,7 @@ public sealed class NearbyTrustStore : IDisposable
         catch (AuthenticationTagMismatchException) { throw new IOException("Anahtarlık kaydı doğrulanamadı."); }
         try
         {
-            var state = JsonSerializer.Deserialize<Sealed>(plain, Json);
+            var state = JsonSerializer.Deserialize<Sealed>(plain, JsonSerializerOptions.Web);
             if (state is null || state.Id is null || state.Certificate is null || state.Peers is null) throw new JsonException();
             return state;
         }

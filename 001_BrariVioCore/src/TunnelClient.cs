@@ -17,7 +17,6 @@ public sealed class TunnelClient
 {
     public const int Port = 47833;
     private const int MaxFrame = 64 * 1024;
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly ConnectionOptions _options;
     private readonly int? _usbPort;
     private readonly ConnectionAnalysisWindow _analysis = new();
@@ -75,20 +74,17 @@ public sealed class TunnelClient
     /// Asks the phone to connect to host:port and returns the stream that then carries raw bytes
     /// both ways.
     /// </summary>
-    public async Task<Stream> OpenStreamAsync(string host, int port, CancellationToken token)
-    {
-        var (stream, reply) = await RequestAsync(new { cmd = "connect", token = _options.Token, session = _session, host, port }, false, token);
-        reply.Dispose();
-        return stream;
-    }
+    public Task<Stream> OpenStreamAsync(string host, int port, CancellationToken token) => OpenAsync("connect", host, port, token);
 
     /// <summary>
     /// Asks the phone for a UDP relay to host:port. Datagrams then travel as 2-byte big-endian
     /// length frames both ways.
     /// </summary>
-    public async Task<Stream> OpenUdpAsync(string host, int port, CancellationToken token)
+    public Task<Stream> OpenUdpAsync(string host, int port, CancellationToken token) => OpenAsync("udp", host, port, token);
+
+    private async Task<Stream> OpenAsync(string cmd, string host, int port, CancellationToken token)
     {
-        var (stream, reply) = await RequestAsync(new { cmd = "udp", token = _options.Token, session = _session, host, port }, false, token);
+        var (stream, reply) = await RequestAsync(new { cmd, token = _options.Token, session = _session, host, port }, false, token);
         reply.Dispose();
         return stream;
     }
@@ -213,7 +209,7 @@ public sealed class TunnelClient
     /// </summary>
     public static async Task WriteJsonAsync(Stream stream, object value, CancellationToken token)
     {
-        var body = JsonSerializer.SerializeToUtf8Bytes(value, Json);
+        var body = JsonSerializer.SerializeToUtf8Bytes(value, JsonSerializerOptions.Web);
         if (body.Length > MaxFrame) throw new InvalidDataException(Describe("BAD_REQUEST"));
         var frame = new byte[4 + body.Length];
         BinaryPrimitives.WriteInt32BigEndian(frame, body.Length);

@@ -22,7 +22,6 @@ public sealed class LinuxNetwork : ILinuxNetwork
 {
     internal const string HelperPath = "/usr/lib/brarivio/brarivio-network-helper";
     internal const string RecordPath = "/run/brarivio/protection.json";
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly DiagnosticLog _log;
     private readonly SemaphoreSlim _gate = new(1);
     private Process? _helper;
@@ -105,19 +104,17 @@ public sealed class LinuxNetwork : ILinuxNetwork
 
     private async Task<JsonDocument> RequestAsync(Process helper, object request, CancellationToken token)
     {
+        string? line;
         await _gate.WaitAsync(token);
         try
         {
-            await helper.StandardInput.WriteLineAsync(JsonSerializer.Serialize(request, Json).AsMemory(), token);
+            await helper.StandardInput.WriteLineAsync(JsonSerializer.Serialize(request, JsonSerializerOptions.Web).AsMemory(), token);
             await helper.StandardInput.FlushAsync(token);
-            var line = await helper.StandardOutput.ReadLineAsync(token);
-            return line is null ? throw new IOException("Ağ yardımcısı kapandı veya yönetici izni verilmedi.") : JsonDocument.Parse(line);
+            line = await helper.StandardOutput.ReadLineAsync(token);
         }
-        catch (Exception error) when (error is IOException && error.Message != "Ağ yardımcısı kapandı veya yönetici izni verilmedi.")
-        {
-            throw new IOException("Ağ yardımcısı kapandı veya yönetici izni verilmedi.", error);
-        }
+        catch (IOException error) { throw new IOException("Ağ yardımcısı kapandı veya yönetici izni verilmedi.", error); }
         finally { _gate.Release(); }
+        return line is null ? throw new IOException("Ağ yardımcısı kapandı veya yönetici izni verilmedi.") : JsonDocument.Parse(line);
     }
 
     /// <summary>
