@@ -74,7 +74,7 @@ public sealed class LinuxNetwork : ILinuxNetwork
                 if (!reply.RootElement.GetProperty("ok").GetBoolean()) throw new IOException(reply.RootElement.GetProperty("error").GetString());
                 await helper.WaitForExitAsync(limit.Token);
             }
-            catch (Exception error) when (error is IOException or OperationCanceledException or JsonException or KeyNotFoundException)
+            catch (Exception error) when (error is IOException or OperationCanceledException or JsonException or KeyNotFoundException or InvalidOperationException)
             {
                 _log.Write("ERROR", "linux.helper.stop", error.Message);
                 throw new IOException("Ağ koruması kaldırılamadı; Durdur'u yeniden dene.", error);
@@ -128,11 +128,14 @@ public sealed class LinuxNetwork : ILinuxNetwork
             while (true)
             {
                 await Task.Delay(2000, token);
-                using var reply = await RequestAsync(helper, new { cmd = "heartbeat" }, token);
+                // Stop waits for a heartbeat already sent instead of cancelling it, so its answer
+                // is never left unread for the stop request to take.
+                using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                using var reply = await RequestAsync(helper, new { cmd = "heartbeat" }, limit.Token);
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Exception error) when (error is IOException or JsonException)
+        catch (Exception error) when (error is IOException or JsonException or OperationCanceledException)
         {
             _log.Write("ERROR", "linux.helper", "Linux ağ yardımcısı kapandı. Koruma açık kalır; Durdur ile ağı geri al.");
         }

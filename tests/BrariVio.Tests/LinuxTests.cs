@@ -37,11 +37,11 @@ public sealed class LinuxTests
         Assert.Equal("HTTP/1.1 204 No Content", await new StreamReader(tls).ReadLineAsync());
     }
 
-    private static async Task UntilAsync(Func<bool> condition, int seconds)
+    private static async Task UntilAsync(Func<bool> condition, int seconds, Func<string>? seen = null)
     {
         for (var waited = 0; !condition(); waited++)
         {
-            Assert.True(waited < seconds * 10, "timed out");
+            Assert.True(waited < seconds * 10, "timed out " + seen?.Invoke());
             await Task.Delay(100);
         }
     }
@@ -98,7 +98,7 @@ public sealed class LinuxTests
         connection.Changed += snapshot => { lock (states) states.Add(snapshot.State + ": " + snapshot.Message); };
         await connection.ConnectAsync(TunnelTests.Lan(phone), default);
         phone.Dispose();
-        await UntilAsync(() => connection.Snapshot.Message == "Normal internet doğrulandı", 90);
+        await UntilAsync(() => connection.Snapshot.Message == "Normal internet doğrulandı", 90, () => { lock (states) return string.Join(" | ", states.Distinct()); });
         Assert.Equal("Disconnected", connection.Snapshot.State);
         lock (states) Assert.Contains("Recovering: AkışLink kesildi · normal internet kontrol ediliyor", states);
         Assert.False(connection.ProtectionActive);
