@@ -17,7 +17,6 @@ public sealed class NearbyTrustStore : IDisposable
 
     private readonly object _gate = new();
     private readonly string _path;
-    private readonly string _directory;
     private readonly byte[] _key;
     private readonly List<PeerTrust> _peers;
 
@@ -27,13 +26,13 @@ public sealed class NearbyTrustStore : IDisposable
 
     public NearbyTrustStore(string? directory = null)
     {
-        _directory = directory ?? AppPaths.DataDirectory;
-        Directory.CreateDirectory(_directory);
-        _path = Path.Combine(_directory, "trust.sealed");
+        directory ??= AppPaths.DataDirectory;
+        Directory.CreateDirectory(directory);
+        _path = Path.Combine(directory, "trust.sealed");
         Sealed state;
         if (File.Exists(_path))
         {
-            var stored = SecretTool(["lookup", "application", "brarivio", "store", _directory], null);
+            var stored = SecretTool(["lookup", "application", "brarivio", "store", directory], null);
             if (stored.Length == 0) throw new IOException("AkışLink anahtarı bulunamadı. Masaüstü anahtarlığını açıp tekrar dene.");
             try { _key = Convert.FromBase64String(stored); }
             catch (FormatException) { throw new IOException("Anahtarlık anahtarı geçersiz."); }
@@ -48,7 +47,7 @@ public sealed class NearbyTrustStore : IDisposable
             using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
             state = new Sealed(Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
                 Convert.ToBase64String(created.Export(X509ContentType.Pkcs12)), []);
-            SecretTool(["store", "--label=BrariVio trust key", "application", "brarivio", "store", _directory], Convert.ToBase64String(_key));
+            SecretTool(["store", "--label=BrariVio trust key", "application", "brarivio", "store", directory], Convert.ToBase64String(_key));
         }
         Id = state.Id;
         Certificate = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(state.Certificate), null);

@@ -32,7 +32,6 @@ public sealed class TunnelClient
     }
 
     public string DeviceName { get; private set; } = "";
-    public TunnelStatus? Budget { get; private set; }
     public ConnectionAnalysisSnapshot Analysis => _analysis.Snapshot(_clock.ElapsedMilliseconds);
     public SourceSecuritySnapshot? SourceSecurity => _security is null ? null : _security with { AgeMs = _clock.ElapsedMilliseconds - _securityAt };
 
@@ -49,7 +48,7 @@ public sealed class TunnelClient
             _security = security;
             _securityAt = _clock.ElapsedMilliseconds;
         }
-        return Budget = Status(root, _clock.Elapsed.TotalMilliseconds - started);
+        return Status(root, _clock.Elapsed.TotalMilliseconds - started);
     }
 
     public async Task OpenSessionAsync(CancellationToken token)
