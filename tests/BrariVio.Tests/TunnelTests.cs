@@ -116,6 +116,8 @@ public sealed class TunnelTests
         await udp.SendAsync(datagram, new IPEndPoint(IPAddress.Loopback, port));
         var answer = await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(datagram, answer.Buffer);
+        // The proxy counts a reply just after it sends it on.
+        for (var waited = 0; counters.Downloaded == 0 && waited < 50; waited++) await Task.Delay(100);
         Assert.Equal((5L, 5L), (counters.Uploaded, counters.Downloaded));
     }
 
