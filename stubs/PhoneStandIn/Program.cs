@@ -295,7 +295,7 @@ public static class Program
         try { addresses = IPAddress.TryParse(host, out var literal) ? [literal] : await Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork); }
         catch (SocketException) { addresses = []; }
         if (addresses.Length == 0) { await fail("DNS_FAILED"); return null; }
-        if (addresses.Any(a => TrustedPhone.IsPrivate(a) || IPAddress.IsLoopback(a) || a.Equals(IPAddress.Any))) { await fail("PRIVATE_TARGET"); return null; }
+        if (addresses.Any(a => TrustedPhone.IsPrivate(a) || a.IsIPv6LinkLocal || a.IsIPv6UniqueLocal || IPAddress.IsLoopback(a) || a.Equals(IPAddress.Any))) { await fail("PRIVATE_TARGET"); return null; }
         return addresses[0];
     }
 

@@ -108,9 +108,9 @@ public sealed class CoreTests
     [Fact]
     public void PrivateMeansLocalRangesButNotLoopbackOrPublic()
     {
-        Assert.All(new[] { "10.77.0.2", "172.16.0.1", "192.168.1.5", "169.254.3.3", "100.64.0.1", "fe80::1", "fd00::5", "::ffff:192.168.0.1" },
+        Assert.All(new[] { "10.77.0.2", "172.16.0.1", "192.168.1.5", "169.254.3.3", "100.64.0.1", "::ffff:192.168.0.1" },
             a => Assert.True(TrustedPhone.IsPrivate(IPAddress.Parse(a)), a));
-        Assert.All(new[] { "127.0.0.1", "::1", "203.0.113.10", "172.32.0.1", "8.8.8.8", "::ffff:8.8.8.8" },
+        Assert.All(new[] { "127.0.0.1", "::1", "fe80::1", "fd00::5", "203.0.113.10", "172.32.0.1", "8.8.8.8", "::ffff:8.8.8.8" },
             a => Assert.False(TrustedPhone.IsPrivate(IPAddress.Parse(a)), a));
     }
 }

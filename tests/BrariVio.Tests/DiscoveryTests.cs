@@ -37,11 +37,13 @@ public sealed class DiscoveryTests
     {
         using var phone = new Phone();
         var found = new TaskCompletionSource<NearbyDevice>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var errors = new System.Collections.Concurrent.ConcurrentQueue<string>();
         using var stop = new CancellationTokenSource();
-        var browse = BonjourDiscovery.RunAsync(device => { if (device.Id == phone.Id) found.TrySetResult(device); }, (_, _) => { }, stop.Token);
+        var browse = BonjourDiscovery.RunAsync(device => { if (device.Id == phone.Id) found.TrySetResult(device); }, (name, failure) => errors.Enqueue($"{name}: {failure.Message}"), stop.Token);
         var device = await found.Task.WaitAsync(TimeSpan.FromSeconds(20));
         stop.Cancel();
         await browse;
+        Assert.Empty(errors);
         Assert.True(device.CanShareMobile && device.Sharing);
         Assert.Equal(("Stand-in Pixel", "10.77.0.2", phone.Pin), (device.Name, device.Host, device.Pin));
     }
