@@ -94,8 +94,22 @@ public sealed class LinuxNetwork : ILinuxNetwork
         if (!File.Exists(HelperPath)) throw new IOException("AkışLink ağ yardımcısı kurulu değil. Linux paketini kur.");
         var info = new ProcessStartInfo("/usr/bin/pkexec") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         info.ArgumentList.Add(HelperPath);
+        // pkexec asks for SIGTERM when the thread that started it ends, and a pool thread may
+        // retire while the helper runs. So the helper is started from a thread of its own that
+        // lives until the helper exits.
+        var started = new TaskCompletionSource<Process>();
+        new Thread(() =>
+        {
+            Process child;
+            try { child = Process.Start(info)!; }
+            catch (Exception error) { started.SetException(error); return; }
+            started.SetResult(child);
+            // StopAsync may kill and dispose the process before this wait begins.
+            try { child.WaitForExit(); }
+            catch (Exception error) when (error is InvalidOperationException or ObjectDisposedException) { }
+        }) { IsBackground = true, Name = "brarivio-network-helper" }.Start();
         Process process;
-        try { process = Process.Start(info)!; }
+        try { process = started.Task.GetAwaiter().GetResult(); }
         catch (Win32Exception) { throw new IOException("Ağ izni başlatılamadı."); }
         process.ErrorDataReceived += (_, line) => { if (!string.IsNullOrWhiteSpace(line.Data)) _log.Write("WARN", "linux.helper", line.Data); };
         process.BeginErrorReadLine();

@@ -93,9 +93,11 @@ public sealed class LinuxTests
     public async Task LostPhoneEndsInRecoveryAndTheNormalNetwork()
     {
         var phone = new Phone();
-        var connection = new LinuxConnection(Log());
+        var log = Log();
+        var connection = new LinuxConnection(log);
         var states = new List<string>();
         connection.Changed += snapshot => { lock (states) states.Add(snapshot.State + ": " + snapshot.Message); };
+        log.EntryReceived += entry => { if (entry.Level != "INFO") lock (states) states.Add(entry.Level + " " + entry.Event + ": " + entry.Message); };
         await connection.ConnectAsync(TunnelTests.Lan(phone), default);
         phone.Dispose();
         await UntilAsync(() => connection.Snapshot.Message == "Normal internet doğrulandı", 90, () => { lock (states) return string.Join(" | ", states.Distinct()); });
@@ -133,6 +135,23 @@ public sealed class LinuxTests
         Assert.Equal("Önce Durdur ile mevcut bağlantıyı veya ağ korumasını kapat.", refused.Message);
         await connection.StopAsync();
         Assert.False(connection.ProtectionActive);
+    }
+
+    [Fact]
+    public async Task HelperOutlivesTheThreadThatStartedIt()
+    {
+        // pkexec asks for SIGTERM when the thread that started it ends.
+        var credentials = new SocksCredentials();
+        await using var proxy = new ProxyServer(new TunnelClient(new ConnectionOptions(), null), new TrafficCounters(), Log(), 0, 0, false, credentials);
+        proxy.Start();
+        var network = new LinuxNetwork(Log());
+        Task? start = null;
+        var thread = new Thread(() => start = network.StartAsync("10.77.0.2", proxy.SocksPort, default, credentials));
+        thread.Start();
+        thread.Join();
+        await start!;
+        await network.StopAsync();
+        Assert.False(network.ProtectionActive);
     }
 
     [Fact]
