@@ -115,7 +115,10 @@ public sealed class NearbyNetwork : IAsyncDisposable
         {
             while (!_stop.IsCancellationRequested)
             {
-                var packet = await _udp!.ReceiveAsync(_stop.Token);
+                // A socket error on one receive or reply is logged, and the listener keeps going.
+                UdpReceiveResult packet;
+                try { packet = await _udp!.ReceiveAsync(_stop.Token); }
+                catch (SocketException ex) { _error("nearby_listen", ex); continue; }
                 // Packets from non-private addresses, or longer than 1024 bytes, are ignored
                 // before any parsing.
                 if (!TrustedPhone.IsPrivate(packet.RemoteEndPoint.Address) || packet.Buffer.Length > 1024) continue;
@@ -125,7 +128,7 @@ public sealed class NearbyNetwork : IAsyncDisposable
                     var nonce = text[10..];
                     // The nonce must be 32 lowercase hex characters, which matches Guid format
                     // "N". Replies are limited to one every 50 ms.
-                    if (Regex.IsMatch(nonce, "\\A[a-f0-9]{32}\\z") && Environment.TickCount64 - lastReply >= 50) { lastReply = Environment.TickCount64; await _udp.SendAsync(Identity.Announcement(nonce), packet.RemoteEndPoint, _stop.Token); }
+                    if (Regex.IsMatch(nonce, "\\A[a-f0-9]{32}\\z") && Environment.TickCount64 - lastReply >= 50) { lastReply = Environment.TickCount64; try { await _udp.SendAsync(Identity.Announcement(nonce), packet.RemoteEndPoint, _stop.Token); } catch (SocketException ex) { _error("nearby_listen", ex); } }
                     continue;
                 }
                 try
@@ -239,7 +242,7 @@ public sealed class NearbyNetwork : IAsyncDisposable
             // The client sends only a commitment to its nonce, receives the server nonce, and then
             // reveals its own. Neither side can choose its nonce after seeing the other's, and the
             // code shown to both users depends on both nonces.
-            await TunnelClient.WriteJsonAsync(tls, new { cmd = "approve", self.Id, self.Name, self.Platform, self.Kind, self.Pin, commitment = PairApproval.Commit(nonce), cv = "1", caps = string.Join(",", DeviceCapabilities.ForPlatform(self.Platform)) }, deadline.Token);
+            await TunnelClient.WriteJsonAsync(tls, new { cmd = "approve", self.Id, self.Name, self.Platform, deviceType = self.Kind, self.Pin, commitment = PairApproval.Commit(nonce), cv = "1", caps = string.Join(",", DeviceCapabilities.ForPlatform(self.Platform)) }, deadline.Token);
             using var response = await TunnelClient.ReadJsonAsync(tls, deadline.Token);
             var serverNonce = response.RootElement.GetProperty("nonce").GetString()!;
             // Validate the peer nonce before revealing ours.
