@@ -248,10 +248,11 @@ public sealed partial class MainWindow : Window
         Upload.Text = Rate(snapshot.UploadBytesPerSecond);
         TrafficTotal.Text = UiText.Format(UiText.TotalMiB,
             (snapshot.DownloadedBytes + snapshot.UploadedBytes) / 1048576.0);
-        // The remaining budget is shown as minutes and seconds, so 90000 ms shows as "01:30".
+        // The remaining budget is shown as minutes and seconds, so 90000 ms shows as "01:30" and
+        // ninety minutes as "90:00".
         Budget.Text = snapshot.SessionUnlimited ? "∞"
             : snapshot.SessionRemainingMs is { } remaining
-            ? TimeSpan.FromMilliseconds(remaining).ToString(@"mm\:ss") : "—";
+            ? $"{remaining / 60_000:00}:{TimeSpan.FromMilliseconds(remaining):ss}" : "—";
         Protection.Text = _connection?.ProtectionActive ?? false
             ? UiText.EgressActive : UiText.NormalNetwork;
         Graph.Add(snapshot.DownloadBytesPerSecond, snapshot.UploadBytesPerSecond);
