@@ -83,6 +83,13 @@ public sealed partial class LinuxConnection : IAsyncDisposable
                 // the check below rejects it.
                 if (serial.Length == 0 && devices.Length == 1) serial = devices[0].Serial;
                 if (!devices.Any(d => d.Serial == serial)) throw new IOException("Yetkilendirilmiş Android telefonu seç. Telefonda USB hata ayıklama iznini onayla.");
+                // A forward whose removal failed earlier is removed now, before its values are
+                // replaced.
+                if (_serial != null && _forward > 0)
+                {
+                    try { await _adb.RemoveForwardAsync(_serial, _forward); _forward = 0; }
+                    catch (Exception error) { _log.Write("WARN", "linux.usb.cleanup", error.Message); }
+                }
                 _serial = serial;
                 options = options with { Token = await _adb.PairAsync(serial, token0) };
                 _forward = await _adb.ForwardAsync(serial, token0);
@@ -230,7 +237,10 @@ public sealed partial class LinuxConnection : IAsyncDisposable
         // Stop is signalled and the lifetime cancelled before taking the gate, so a ConnectAsync
         // holding the gate aborts and releases it instead of blocking Stop.
         _stopSignal.RequestStop();
-        _lifetime?.Cancel();
+        // A failing connect or a recovery may be disposing the lifetime meanwhile; it is then
+        // already cancelled.
+        try { _lifetime?.Cancel(); }
+        catch (ObjectDisposedException) { }
         await _gate.WaitAsync();
         try
         {

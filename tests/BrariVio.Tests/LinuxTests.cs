@@ -71,12 +71,24 @@ public sealed class LinuxTests
         var connection = new LinuxConnection(log);
         var device = Assert.Single(await connection.DevicesAsync(default));
         Assert.Equal(new DeviceInfo("STANDIN0001", "device", "Pixel Stand in"), device);
-        await connection.ConnectAsync(new ConnectionOptions { Transport = ConnectionTransport.Usb, UseFullTunnel = true }, default);
+        var usb = new ConnectionOptions { Transport = ConnectionTransport.Usb, UseFullTunnel = true };
+        await connection.ConnectAsync(usb, default);
         Assert.Equal(("Connected", "Stand-in Pixel", "USB"), (connection.Snapshot.State, connection.Snapshot.PeerName, connection.Snapshot.Transport));
         Assert.Single(Directory.GetFiles(Forwards));
         await connection.StopAsync();
         Assert.Empty(Directory.GetFiles(Forwards));
         Assert.False(connection.ProtectionActive);
+
+        // A forward that Stop could not remove (adb missing meanwhile) goes with the next connect.
+        await connection.ConnectAsync(usb, default);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+        try { await connection.StopAsync(); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Single(Directory.GetFiles(Forwards));
+        await connection.ConnectAsync(usb, default);
+        await connection.StopAsync();
+        Assert.Empty(Directory.GetFiles(Forwards));
     }
 
     [Fact]
