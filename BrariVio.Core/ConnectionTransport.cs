@@ -1,21 +1,3 @@
-using System.Collections.Concurrent;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Buffers.Binary;
-using Microsoft.Win32;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Numerics;
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BrariVio.Core;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -7,7 +6,6 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;

@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Markup.Xaml;
 using BrariVio.Core;
 
 namespace BrariVio.Linux.Desktop;

@@ -1,4 +1,3 @@
-using BrariVio.Core;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

@@ -1,8 +1,5 @@
 using BrariVio.Core;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using System.Collections.ObjectModel;
 

@@ -2,8 +2,6 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.ExceptionServices;
 using System.Security.Authentication;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using BrariVio.Core;
 
