@@ -83,11 +83,11 @@ internal sealed class ConnectionAnalysisWindow
                 var threshold = Math.Max(20, first / 5);
                 trend = latest - first > threshold ? "slowing" : first - latest > threshold ? "improving" : "stable";
             }
-            var tcp = all.Where(s => s.Error == Failure.Transport).Count();
+            var transport = all.Where(s => s.Error == Failure.Transport).Count();
             var auth = all.Where(s => s.Error == Failure.Authentication).Count();
             var session = all.Where(s => s.Error == Failure.Session).Count();
             // Success percent rounds half up: 2 of 3 gives (200 + 1) / 3 = 67.
-            return new(values.Length, count, count - values.Length, count == 0 ? null : ((values.Length * 100) + (count / 2)) / count, values.Length == 0 ? null : values[^1], median, p95, jitter, successful.Length == 0 ? null : now - successful[^1].At, trend, tcp, auth, session);
+            return new(values.Length, count, count - values.Length, count == 0 ? null : ((values.Length * 100) + (count / 2)) / count, values.Length == 0 ? null : values[^1], median, p95, jitter, successful.Length == 0 ? null : now - successful[^1].At, trend, transport, auth, session);
         }
     }
 

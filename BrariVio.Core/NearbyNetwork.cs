@@ -17,7 +17,7 @@ public sealed class NearbyNetwork : IAsyncDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly SemaphoreSlim _pairGate = new(1);
     private readonly NearbyTrustStore _trust;
-    private readonly Func<(bool authentication, bool relay)> _state;
+    private readonly Func<(bool sharing, bool receiving)> _state;
     private readonly Action<string, Exception> _error;
     private readonly ConcurrentDictionary<string, (NearbyDevice Device, long Seen)> _devices = new();
     private readonly ConcurrentDictionary<long, Task> _connections = new();
@@ -45,12 +45,12 @@ public sealed class NearbyNetwork : IAsyncDisposable
         OperatingSystem.IsLinux() ? "Linux" : "Windows",
         _trust.Pin,
         "",
-        _state().authentication,
-        _state().relay,
+        _state().sharing,
+        _state().receiving,
         null,
         null,
         "");
-    public NearbyNetwork(NearbyTrustStore trust, Func<(bool authentication, bool relay)> state, Action<string, Exception> error)
+    public NearbyNetwork(NearbyTrustStore trust, Func<(bool sharing, bool receiving)> state, Action<string, Exception> error)
     {
         _trust = trust;
         _state = state;

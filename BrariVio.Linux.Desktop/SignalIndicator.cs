@@ -24,7 +24,7 @@ public sealed class SignalIndicator : Control
                 : "#F87171";
         var brush = new SolidColorBrush(Color.Parse(color));
         // All drawing below uses a 100×100 space scaled to the control's bounds.
-        using var state = context.PushTransform(Matrix.CreateScale(Bounds.Width / 100, Bounds.Height / 100));
+        using var scaled = context.PushTransform(Matrix.CreateScale(Bounds.Width / 100, Bounds.Height / 100));
         for (int i = 0; i < 3; i++)
         {
             // The three rings are a third of a cycle apart. Each grows from radius 20 to 48 and

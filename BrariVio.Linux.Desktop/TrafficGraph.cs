@@ -6,13 +6,13 @@ namespace BrariVio.Linux.Desktop;
 
 public sealed class TrafficGraph : Control
 {
-    private readonly Queue<double> _samples = new(), _uploads = new();
+    private readonly Queue<double> _downloads = new(), _uploads = new();
     /// <summary>
     /// long.MinValue means no sample yet, so the first call is always accepted.
     /// </summary>
     private long _lastSample = long.MinValue;
 
-    public void Add(double bytes, double upload = 0)
+    public void Add(double download, double upload = 0)
     {
         // One sample per second; the retained window stays one minute.
         long now = Environment.TickCount64;
@@ -22,7 +22,7 @@ public sealed class TrafficGraph : Control
         // Both queues are trimmed to 60 together and negatives clamp to 0, so the two series keep
         // equal length.
         _uploads.Enqueue(Math.Max(0, upload)); while (_uploads.Count > 60) _uploads.Dequeue();
-        _samples.Enqueue(Math.Max(0, bytes)); while (_samples.Count > 60) _samples.Dequeue();
+        _downloads.Enqueue(Math.Max(0, download)); while (_downloads.Count > 60) _downloads.Dequeue();
         InvalidateVisual();
     }
 
@@ -33,10 +33,10 @@ public sealed class TrafficGraph : Control
         if (height < 4 || width < 4) return;
         var grid = new Pen(new SolidColorBrush(Color.Parse("#29313C")), 1);
         for (int i = 1; i <= 3; i++) context.DrawLine(grid, new Point(0, height * i / 3), new Point(width, height * i / 3));
-        if (_samples.Count < 2) return;
+        if (_downloads.Count < 2) return;
         // Scale to the larger of download and upload so every peak stays visible at once.
-        double max = Math.Max(1024, Math.Max(_samples.Max(), _uploads.Max()));
-        DrawSeries(context, _samples.ToArray(), "#6AD9F4", width, height, max);
+        double max = Math.Max(1024, Math.Max(_downloads.Max(), _uploads.Max()));
+        DrawSeries(context, _downloads.ToArray(), "#6AD9F4", width, height, max);
         DrawSeries(context, _uploads.ToArray(), "#A2BFFF", width, height, max);
     }
 

@@ -52,7 +52,7 @@ public sealed partial class LinuxConnection : IAsyncDisposable
         using var stop = _stopSignal.Link(token);
         token = stop.Token;
         await _gate.WaitAsync(token);
-        var abortedBeforeLifetime = false;
+        var tearDownOnFailure = false;
         try
         {
             token.ThrowIfCancellationRequested();
@@ -65,17 +65,17 @@ public sealed partial class LinuxConnection : IAsyncDisposable
             var interrupted = options;
             // Only failures from here on tear things down. A rejected call must not clean up the
             // connection or recovery that made it fail.
-            abortedBeforeLifetime = true;
+            tearDownOnFailure = true;
             Validate(options);
             _lifetime = new CancellationTokenSource();
             using var setup = CancellationTokenSource.CreateLinkedTokenSource(token, _lifetime.Token);
             setup.CancelAfter(TimeSpan.FromMinutes(3));
-            var token0 = setup.Token;
+            var setupToken = setup.Token;
             Set(ConnectionSnapshot.Initial with { State = "Connecting", Transport = options.Transport == ConnectionTransport.Usb ? "USB" : "Ortak ağ", Message = "Telefon bağlantısı hazırlanıyor" });
             string? serial = null;
             if (options.Transport == ConnectionTransport.Usb)
             {
-                var devices = (await _adb.GetDevicesAsync(token0)).Where(d => d.State == "device").ToArray();
+                var devices = (await _adb.GetDevicesAsync(setupToken)).Where(d => d.State == "device").ToArray();
                 serial = options.DeviceSerial;
                 // An empty serial picks a device only when exactly one is authorized. Otherwise
                 // the check below rejects it.
@@ -89,25 +89,25 @@ public sealed partial class LinuxConnection : IAsyncDisposable
                     catch (Exception error) { _log.Write("WARN", "linux.usb.cleanup", error.Message); }
                 }
                 _serial = serial;
-                options = options with { Token = await _adb.PairAsync(serial, token0) };
-                _forward = await _adb.ForwardAsync(serial, token0);
+                options = options with { Token = await _adb.PairAsync(serial, setupToken) };
+                _forward = await _adb.ForwardAsync(serial, setupToken);
             }
             _upstream = _createClient(options, options.Transport == ConnectionTransport.Usb ? _forward : null);
-            var status = await _upstream.PingAsync(token0);
+            var status = await _upstream.PingAsync(setupToken);
             if (status.Network != "cellular") throw new IOException("Kaynak telefonda mobil veriyi ve AkışLink paylaşımını aç.");
-            await _upstream.OpenSessionAsync(token0);
+            await _upstream.OpenSessionAsync(setupToken);
             Set(Snapshot with { State = "Verifying", Message = "Telefonun interneti doğrulanıyor", Network = status.Network, PeerName = _upstream.DeviceName });
-            await _verifyPhone(_upstream, token0);
+            await _verifyPhone(_upstream, setupToken);
             _counters = new TrafficCounters();
             var credentials = new SocksCredentials();
             _proxy = new ProxyServer(_upstream, _counters, _log, 0, 0, false, credentials);
             _proxy.Start();
             Set(Snapshot with { Message = "Linux ağ bağlantısı hazırlanıyor" });
-            await _network.StartAsync(options.Transport == ConnectionTransport.Usb ? "127.0.0.1" : options.Host, _proxy.SocksPort, token0, credentials);
+            await _network.StartAsync(options.Transport == ConnectionTransport.Usb ? "127.0.0.1" : options.Host, _proxy.SocksPort, setupToken, credentials);
             // This runs after system routing has switched. A failure here goes through cleanup,
             // which restores normal networking.
-            await _verifyRoute(token0);
-            _stopSignal.PublishConnected(token0, () => Set(Snapshot with
+            await _verifyRoute(setupToken);
+            _stopSignal.PublishConnected(setupToken, () => Set(Snapshot with
             {
                 State = "Connected", Message = "Mobil internet bağlı", InternetAvailable = true, ConnectedAt = DateTimeOffset.Now,
                 LatencyMs = status.Rtt, Analysis = _upstream.Analysis, SourceSecurity = _upstream.SourceSecurity
@@ -118,7 +118,7 @@ public sealed partial class LinuxConnection : IAsyncDisposable
         }
         catch (Exception error)
         {
-            if (abortedBeforeLifetime)
+            if (tearDownOnFailure)
             {
                 try { await CleanupTransportAsync(); }
                 catch (Exception cleanupError) { _log.Write("ERROR", "linux.setup_cleanup", cleanupError.Message); }
