@@ -10,7 +10,7 @@ public sealed record NearbyDevice(string Id,string Name,string Platform,string P
  public bool CanShareMobile => Capabilities.Contains("source") && Capabilities.Contains("lan");
  public override string ToString()=>Label;
  public string Label=>$"{Name} · {Platform} · {(Sharing?"Paylaşıyor":Receiving?"İnternet alıyor":"Hazır")}";
- public byte[] Announcement(string nonce)=>JsonSerializer.SerializeToUtf8Bytes(new{protocol="BRARIVIO2",nonce,id=Id,name=Name,platform=Platform,kind=Kind,pin=Pin,sharing=Sharing,receiving=Receiving,cv="1",caps=string.Join(",",DeviceCapabilities.ForPlatform(Platform))});
+ public byte[] Announcement(string nonce)=>JsonSerializer.SerializeToUtf8Bytes(new{protocol="BRARIVIO2",nonce,id=Id,name=Name,platform=Platform,kind=Kind,pin=Pin,sharing=Sharing,receiving=Receiving,cv=DeviceCapabilities.Version.ToString(CultureInfo.InvariantCulture),caps=string.Join(",",DeviceCapabilities.ForPlatform(Platform))});
  /// <summary>
  /// Size and private-address checks run before any JSON parsing.
  /// </summary>
@@ -34,7 +34,7 @@ public sealed record NearbyDevice(string Id,string Name,string Platform,string P
  /// <summary>
  /// The approval TXT value must equal ApprovalPort written invariantly, "47837".
  /// </summary>
- public static NearbyDevice FromBonjour(IReadOnlyDictionary<string,string> values,string host,int port){ if(port!=47833||!IPAddress.TryParse(host,out var ip)||!TrustedPhone.IsPrivate(ip)||values.GetValueOrDefault("protocol")!="BRARIVIO2"||values.GetValueOrDefault("v")!="2"||values.GetValueOrDefault("approval")!=ApprovalPort.ToString(CultureInfo.InvariantCulture))throw new InvalidDataException("Geçersiz Bonjour hizmeti.");
+ public static NearbyDevice FromBonjour(IReadOnlyDictionary<string,string> values,string host,int port){ if(port!=TunnelClient.Port||!IPAddress.TryParse(host,out var ip)||!TrustedPhone.IsPrivate(ip)||values.GetValueOrDefault("protocol")!="BRARIVIO2"||values.GetValueOrDefault("v")!="2"||values.GetValueOrDefault("approval")!=ApprovalPort.ToString(CultureInfo.InvariantCulture))throw new InvalidDataException("Geçersiz Bonjour hizmeti.");
    var id=values.GetValueOrDefault("id","");var name=values.GetValueOrDefault("name","");var platform=values.GetValueOrDefault("platform","");var pin=values.GetValueOrDefault("pin","");ValidateIdentity(id,name,platform,pin);if(values.GetValueOrDefault("sharing")is not("0"or"1")||values.GetValueOrDefault("receiving")is not("0"or"1"))throw new InvalidDataException("Geçersiz cihaz rolü.");var sharing=values["sharing"]=="1";var receiving=values["receiving"]=="1";if(sharing&&receiving||(sharing&&platform is not("Android"or"iOS")))throw new InvalidDataException("Geçersiz mobil kaynak rolü.");return new(id,name,platform,pin.ToUpperInvariant(),ip.ToString(),sharing,receiving,values.GetValueOrDefault("cv"),values.GetValueOrDefault("caps"),values.GetValueOrDefault("deviceType",""));}
  /// <summary>
  /// Hashes both identities and the nonce, reads the first four digest bytes as a big-endian uint

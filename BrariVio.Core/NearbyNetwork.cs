@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -64,8 +65,8 @@ public sealed class NearbyNetwork : IAsyncDisposable
             return;
         try
         {
-            _udp = new UdpClient(new IPEndPoint(IPAddress.Any, 47836)) { EnableBroadcast = true };
-            _listener = new TcpListener(IPAddress.Any, 47837);
+            _udp = new UdpClient(new IPEndPoint(IPAddress.Any, NearbyDevice.DiscoveryPort)) { EnableBroadcast = true };
+            _listener = new TcpListener(IPAddress.Any, NearbyDevice.ApprovalPort);
             _listener.Start(8);
             _workers = [ListenAsync(), AnnounceAsync(), AcceptAsync(), BonjourDiscovery.RunAsync(device => { if (device.Id != _trust.Id && (_devices.Count < 64 || _devices.ContainsKey(device.Id))) _devices[device.Id] = (device, Environment.TickCount64); }, _error, _stop.Token)];
         }
@@ -96,7 +97,7 @@ public sealed class NearbyNetwork : IAsyncDisposable
                     {
                         var ip = a.Address.GetAddressBytes();
                         var mask = a.IPv4Mask.GetAddressBytes();
-                        var endpoint = new IPEndPoint(new IPAddress(ip.Select((b, i) => (byte)(b | ~mask[i])).ToArray()), 47836);
+                        var endpoint = new IPEndPoint(new IPAddress(ip.Select((b, i) => (byte)(b | ~mask[i])).ToArray()), NearbyDevice.DiscoveryPort);
                         try { await _udp!.SendAsync(query, endpoint, _stop.Token); }
                         catch (SocketException ex) { _error("nearby_broadcast", ex); }
                     }
@@ -230,7 +231,7 @@ public sealed class NearbyNetwork : IAsyncDisposable
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _stop.Token);
             deadline.CancelAfter(TimeSpan.FromSeconds(90));
             using var client = new TcpClient();
-            await client.ConnectAsync(peer.Host, 47837, deadline.Token);
+            await client.ConnectAsync(peer.Host, NearbyDevice.ApprovalPort, deadline.Token);
             // The pin is the hex SHA-256 of the peer's raw certificate, and it replaces chain
             // validation. That is why the fixed TargetHost below carries no meaning.
             using var tls = new SslStream(client.GetStream(), false, (_, certificate, _, _) => certificate is not null && CryptographicOperations.FixedTimeEquals(SHA256.HashData(certificate.GetRawCertData()), Convert.FromHexString(peer.Pin)));
@@ -240,7 +241,7 @@ public sealed class NearbyNetwork : IAsyncDisposable
             // The client sends only a commitment to its nonce, receives the server nonce, and then
             // reveals its own. Neither side can choose its nonce after seeing the other's, and the
             // code shown to both users depends on both nonces.
-            await TunnelClient.WriteJsonAsync(tls, new { cmd = "approve", self.Id, self.Name, self.Platform, deviceType = self.Kind, self.Pin, commitment = PairApproval.Commit(nonce), cv = "1", caps = string.Join(",", DeviceCapabilities.ForPlatform(self.Platform)) }, deadline.Token);
+            await TunnelClient.WriteJsonAsync(tls, new { cmd = "approve", self.Id, self.Name, self.Platform, deviceType = self.Kind, self.Pin, commitment = PairApproval.Commit(nonce), cv = DeviceCapabilities.Version.ToString(CultureInfo.InvariantCulture), caps = string.Join(",", DeviceCapabilities.ForPlatform(self.Platform)) }, deadline.Token);
             using var response = await TunnelClient.ReadJsonAsync(tls, deadline.Token);
             var serverNonce = response.RootElement.GetProperty("nonce").GetString()!;
             // Validate the peer nonce before revealing ours.
