@@ -205,7 +205,7 @@ public sealed class ProxyServer : IAsyncDisposable
             while (!association.IsCancellationRequested)
             {
                 var datagram = await udp.ReceiveAsync(association.Token);
-                if (!IPAddress.IsLoopback(datagram.RemoteEndPoint.Address) || (sender ??= datagram.RemoteEndPoint).Equals(datagram.RemoteEndPoint) is false) continue;
+                if (!IPAddress.IsLoopback(datagram.RemoteEndPoint.Address) || !(sender ??= datagram.RemoteEndPoint).Equals(datagram.RemoteEndPoint)) continue;
                 var buffer = datagram.Buffer;
                 if (buffer.Length < 4 || buffer[0] != 0 || buffer[1] != 0 || buffer[2] != 0) continue;
                 string host;

@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
             if (_connection != null)
                 await Task.Run(() => _connection.StopAsync());
             else if (OperatingSystem.IsLinux())
-                await Task.Run(() => new LinuxNetwork(_log ?? new DiagnosticLog((string?)null)).StopAsync());
+                await Task.Run(() => new LinuxNetwork(_log ?? new DiagnosticLog()).StopAsync());
             // The pending action is awaited so the buttons are only re-enabled once it has
             // finished.
             if (_action != null) await _action;
@@ -312,15 +312,14 @@ public sealed partial class MainWindow : Window
         ConnectButton.IsVisible = !running;
         bool ready = _ready && !_busy && !_closing &&
                      _last.State is "Disconnected" or "Error";
-        bool controlsEnabled = ready;
         WifiTab.IsEnabled = UsbTab.IsEnabled =
-            DeviceList.IsEnabled = controlsEnabled;
+            DeviceList.IsEnabled = ready;
         // Connect also needs a selected device and protection to be off.
-        ConnectButton.IsEnabled = controlsEnabled &&
+        ConnectButton.IsEnabled = ready &&
                                   DeviceList.SelectedItem != null &&
                                   _connection?.ProtectionActive != true;
         Transport.IsEnabled = ForgetButton.IsEnabled = RefreshButton.IsEnabled =
-            controlsEnabled;
+            ready;
     }
 
     private void Navigate(int page)

@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         // Linked to the running operation, or to the app lifetime when no operation is active, so
         // the dialog closes when either ends.
         using var source = CancellationTokenSource.CreateLinkedTokenSource(_operation?.Token ?? _life.Token);
-        source.CancelAfter(TimeSpan.FromSeconds(75L));
+        source.CancelAfter(TimeSpan.FromSeconds(75));
         // Cancellation callbacks may run off the UI thread, so the close is posted to the
         // dispatcher. The registration lasts only while the dialog is open.
         using (source.Token.Register(() => Avalonia.Threading.Dispatcher.UIThread.Post(() => dialog.Close(false))))

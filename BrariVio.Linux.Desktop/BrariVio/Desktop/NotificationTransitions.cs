@@ -47,7 +47,7 @@ public sealed class NotificationTransitions
 
         if (state == "Disconnected")
         {
-            if (_recovering & normalNetwork)
+            if (_recovering && normalNetwork)
             {
                 _recovering = false;
                 _wasConnected = false;
