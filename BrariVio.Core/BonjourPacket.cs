@@ -53,7 +53,7 @@ public static class BonjourPacket
             throw new InvalidDataException("Geçersiz mDNS yanıtı.");
         var questions = U16(data, 4);
         // Answer, authority and additional sections are all read as one run of records.
-        var answers = (int)U16(data, 6) + U16(data, 8) + U16(data, 10);
+        var answers = U16(data, 6) + U16(data, 8) + U16(data, 10);
         var offset = 12;
         if (questions > 8 || answers > 64) throw new InvalidDataException("mDNS kayıt sınırı.");
         for (var i = 0; i < questions; i++) { _ = ReadName(data, ref offset); Require(data, offset, 4); offset += 4; }

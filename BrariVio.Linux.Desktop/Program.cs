@@ -11,7 +11,7 @@ public static class Program
     [System.STAThread]
     public static void Main(string[] args)
     {
-        // Preview is for a developer who explicitly wants the visual studio outside Linux.
+        // Preview is for a developer who explicitly wants the interface preview outside Linux.
         // It must never intercept a Linux runtime failure and hide why the real app could not start.
         Preview = args.Contains("--preview") || !OperatingSystem.IsLinux();
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
