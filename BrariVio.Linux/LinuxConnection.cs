@@ -83,11 +83,7 @@ public sealed partial class LinuxConnection : IAsyncDisposable
                 if (!devices.Any(d => d.Serial == serial)) throw new IOException("Yetkilendirilmiş Android telefonu seç. Telefonda USB hata ayıklama iznini onayla.");
                 // A forward whose removal failed earlier is removed now, before its values are
                 // replaced.
-                if (_serial != null && _forward > 0)
-                {
-                    try { await _adb.RemoveForwardAsync(_serial, _forward); _forward = 0; }
-                    catch (Exception error) { _log.Write("WARN", "linux.usb.cleanup", error.Message); }
-                }
+                await RemoveForwardAsync();
                 _serial = serial;
                 options = options with { Token = await _adb.PairAsync(serial, setupToken) };
                 _forward = await _adb.ForwardAsync(serial, setupToken);
@@ -277,20 +273,25 @@ public sealed partial class LinuxConnection : IAsyncDisposable
         try { if (_proxy is not null) await _proxy.DisposeAsync(); }
         catch (Exception error) { networkError ??= error; }
         finally { _proxy = null; }
+        await RemoveForwardAsync();
+        _lifetime?.Dispose();
+        _lifetime = null;
+        if (networkError is not null) throw new IOException("Linux ağ temizliği tamamlanamadı.", networkError);
+    }
+    private async Task RemoveForwardAsync()
+    {
         if (_serial != null && _forward > 0)
         {
             try
             {
                 await _adb.RemoveForwardAsync(_serial, _forward);
-                // These are cleared only on success, so a later Stop retries removing the forward.
+                // These are cleared only on success, so a later Stop or USB connect retries
+                // removing the forward.
                 _serial = null;
                 _forward = 0;
             }
             catch (Exception error) { _log.Write("WARN", "linux.usb.cleanup", error.Message); }
         }
-        _lifetime?.Dispose();
-        _lifetime = null;
-        if (networkError is not null) throw new IOException("Linux ağ temizliği tamamlanamadı.", networkError);
     }
     private void Set(ConnectionSnapshot snapshot)
     {
