@@ -233,9 +233,8 @@ public sealed class NearbyNetwork : IAsyncDisposable
             using var client = new TcpClient();
             await client.ConnectAsync(peer.Host, NearbyDevice.ApprovalPort, deadline.Token);
             // The pin is the hex SHA-256 of the peer's raw certificate, and it replaces chain
-            // validation. That is why the fixed TargetHost below carries no meaning.
-            using var tls = new SslStream(client.GetStream(), false, (_, certificate, _, _) => certificate is not null && CryptographicOperations.FixedTimeEquals(SHA256.HashData(certificate.GetRawCertData()), Convert.FromHexString(peer.Pin)));
-            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "BrariVio", EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13 }, deadline.Token);
+            // validation.
+            using var tls = await TunnelClient.AuthenticatePinnedAsync(client.GetStream(), peer.Pin, deadline.Token);
             var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
             var self = Identity;
             // The client sends only a commitment to its nonce, receives the server nonce, and then

@@ -166,26 +166,39 @@ public sealed class TunnelClient
                 return client.GetStream();
             }
             await client.ConnectAsync(_options.Host, Port, token);
-            var pin = Convert.FromHexString(_options.CertificateFingerprint);
-            // The pin replaces chain validation, so the fixed TargetHost carries no meaning.
-            var tls = new SslStream(client.GetStream(), false, (_, certificate, _, _) =>
-                certificate is not null && CryptographicOperations.FixedTimeEquals(SHA256.HashData(certificate.GetRawCertData()), pin));
-            try
-            {
-                await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "BrariVio", EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13 }, token);
-            }
+            try { return await AuthenticatePinnedAsync(client.GetStream(), _options.CertificateFingerprint, token); }
             catch (AuthenticationException error)
             {
-                await tls.DisposeAsync();
                 throw new AuthenticationException("Cihaz güveni yenilenmeli. Wi-Fi'de cihazı yeniden seçip iki ekranda onayla; USB'de yeniden bağlan.", error);
             }
-            return tls;
         }
         catch
         {
             client.Dispose();
             throw;
         }
+    }
+
+    /// <summary>
+    /// Opens TLS 1.2 or 1.3 over stream and trusts only the certificate whose SHA-256 is the hex
+    /// pin. The pin replaces chain validation, so the fixed TargetHost carries no meaning. On
+    /// failure the TLS stream is disposed.
+    /// </summary>
+    internal static async Task<SslStream> AuthenticatePinnedAsync(Stream stream, string pin, CancellationToken token)
+    {
+        var expected = Convert.FromHexString(pin);
+        var tls = new SslStream(stream, false, (_, certificate, _, _) =>
+            certificate is not null && CryptographicOperations.FixedTimeEquals(SHA256.HashData(certificate.GetRawCertData()), expected));
+        try
+        {
+            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "BrariVio", EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13 }, token);
+        }
+        catch
+        {
+            await tls.DisposeAsync();
+            throw;
+        }
+        return tls;
     }
 
     /// <summary>
